@@ -1,0 +1,8 @@
+namespace Melmedex.Application.Core
+{
+    public class Exec
+    {
+        public string Workflow { get; set; }
+        public bool StartFromPortal { get; set; }
+    }
+}
