@@ -17,6 +17,7 @@ using MongoDB.Bson.Serialization.Attributes;
 using Melmedex.Monitoring.Core.Destinations;
 using System.Net.Http;
 using Melmedex.HPC.Users;
+using IdentityModel.Client;
 
 namespace Melmedex.Application.Core
 {
@@ -92,7 +93,7 @@ namespace Melmedex.Application.Core
                 string alertLevel;
                 switch (eventData.AlertLevel)
                 {
-                    case AlertLevel.Notification:
+                    case AlertLevel.Information:
                         alertLevel = "Notification";
                         break;
                     default:

@@ -34,6 +34,7 @@ namespace Melmedex.Application.Core
 
             var sessionManager = ServiceCollection.Instance.GetService<SessionManager>();
             var controller = ServiceCollection.Instance.GetService<Controller>();
+            sessionManager.SetWorkflowVersion(controller.Version);
             controller.ControllerSettings.GetContextFunc = (id) =>
             {
                 return sessionManager.GetSessionById(id);
