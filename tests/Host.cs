@@ -3,22 +3,15 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
-using Melmedex.Application.Core;
-using Melmedex.DataModel.Core;
-using Melmedex.HPC.Users;
-using Melmedex.Monitoring.Core;
-using Melmedex.Permissions.Core;
+using Melmedex.Application.Core.Example;
 using Melmedex.Tools.Common;
-using Melmedex.Tools.MailHelper;
-using Melmedex.Workflows.Agent;
-using Melmedex.Workflows.Core.Settings;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace Melmedex.Application.Core.Tests
 {
-    // Starts the services through the stand-in host, as the service host would.
+    // Starts the services as the example does, through the stand-in host.
     public sealed class Host : IDisposable
     {
         public const string UserId = "alice";
@@ -29,21 +22,7 @@ namespace Melmedex.Application.Core.Tests
         public static async Task<Host> StartAsync(Action<List<ServiceSettings>> configure = null)
         {
             var host = new Host();
-            var settings = new List<ServiceSettings>()
-            {
-                new DataStoreServiceSettings() { DataStoreNames = { "Applications", "Sessions", "SessionSummaries" } },
-                new ServiceSettings() { Type = typeof(PermissionsService).GetTypeAndAssemblyName() },
-                new NotificationManagerSettings(),
-                new ServiceSettings() { Type = typeof(AgentManagerService).GetTypeAndAssemblyName() },
-                new ExternalUrisServiceSettings() { Uris = { ["Portal"] = "http://localhost:5000/" } },
-                new ControllerSettings() { Version = "engine-1.0" },
-                new UserManagerSettings() { Users = { new UserProfile() { Id = UserId, Email = Email } } },
-                new MailServiceSettings() { PickupDirectory = host.MailFolder, From = "portal@example.com" },
-                new ServiceSettings() { Type = typeof(Monitor).GetTypeAndAssemblyName() },
-                new SessionManagerSettings() { SessionDataStoreName = "Sessions", SessionSummaryDataStoreName = "SessionSummaries" },
-                new WorkflowSetupServiceSettings(),
-                new ApplicationsServiceSettings() { ApplicationsDataStoreName = "Applications" },
-            };
+            var settings = Program.CreateSettings(UserId, Email, host.MailFolder);
             configure?.Invoke(settings);
             await ServiceCollection.StartAsync(settings);
             return host;
@@ -52,6 +31,28 @@ namespace Melmedex.Application.Core.Tests
         public static T Get<T>() where T : Service
         {
             return ServiceCollection.Instance.GetService<T>();
+        }
+
+        // The sample application of the example, stored and read back as the services read it.
+        public static Application StoreSample()
+        {
+            var application = Program.ReadApplication("sample-application.json");
+            Get<ApplicationsService>().Store.StoreObject(application._id, application);
+            return Get<ApplicationsService>().GetApplication(application._id);
+        }
+
+        public static async Task<Session> RunSampleAsync(Application application, string name = "job")
+        {
+            var applications = Get<ApplicationsService>();
+            var session = await applications.InitSessionAsync(name, application, UserId, UserId, new Dictionary<string, object>());
+            await applications.RunSessionAsync(session, application, new Dictionary<string, object>() { ["Mesh"] = "coarse" });
+            return session;
+        }
+
+        // The mails written, quoted-printable soft breaks undone.
+        public string[] Mails()
+        {
+            return Directory.GetFiles(MailFolder, "*.eml").Select(f => File.ReadAllText(f).Replace("=\r\n", "").Replace("=3D", "=")).ToArray();
         }
 
         public void Dispose()
