@@ -204,15 +204,9 @@ namespace Melmedex.Workflows.Core.Runtime
 
     public class WorkflowInstance : ActionInstance
     {
-        public WorkflowInstance(Controller controller, ActionInstanceState instanceState, WorkflowDescription description, string path)
-            : base(controller, instanceState)
+        public WorkflowInstance(Controller controller, ActionInstanceState instanceState) : base(controller, instanceState)
         {
-            Description = description;
-            Path = path;
         }
-
-        public WorkflowDescription Description { get; }
-        public string Path { get; }
 
         // The stand-in executes no workflow.
         protected override Task InternalExecuteAsync()
@@ -240,7 +234,7 @@ namespace Melmedex.Workflows.Core.Runtime
             foreach (var input in inputs ?? new Dictionary<string, object>())
                 state.Inputs[input.Key] = input.Value;
 
-            var instance = new WorkflowInstance(this, state, description, path);
+            var instance = new WorkflowInstance(this, state);
             lock (Instances)
             {
                 if (!Instances.TryGetValue(state.ContextId, out var list))
