@@ -37,29 +37,31 @@ namespace Melmedex.Monitoring.Core
 
         public static Task<ThreadReference> InstanceCreateThreadAsync(MessageThread thread)
         {
-            if (Instance == null)
+            var monitor = Instance;
+            if (monitor == null)
                 return Task.FromResult<ThreadReference>(null);
 
-            lock (Instance.Threads)
+            lock (monitor.Threads)
             {
-                Instance.Threads[thread._id] = thread;
-                Instance.Messages[thread._id] = new List<object>();
+                monitor.Threads[thread._id] = thread;
+                monitor.Messages[thread._id] = new List<object>();
             }
             return Task.FromResult(new ThreadReference() { ThreadId = thread._id });
         }
 
         public static Task InstancePublishMessageAsync(ThreadReference reference, object message)
         {
-            return Instance == null ? Task.CompletedTask : Instance.PublishMessageAsync(reference, message);
+            return Instance?.PublishMessageAsync(reference, message) ?? Task.CompletedTask;
         }
 
         public static Task InstancePublishGlobalMessageAsync(string category, string text)
         {
-            if (Instance != null)
+            var monitor = Instance;
+            if (monitor != null)
             {
-                lock (Instance.Threads)
+                lock (monitor.Threads)
                 {
-                    Instance.GlobalMessages.Add($"{category}: {text}");
+                    monitor.GlobalMessages.Add($"{category}: {text}");
                 }
             }
             return Task.CompletedTask;

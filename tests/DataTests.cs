@@ -38,7 +38,7 @@ namespace Melmedex.Application.Core.Tests
         public async Task SummariesKeepPropertiesResourcesOfEachKindAndWorkflowEvents()
         {
             using var host = await Host.StartAsync();
-            var session = await Host.Get<ApplicationsService>().InitSessionAsync("job", Host.StoreSample(), Host.UserId, Host.UserId, null);
+            var session = await Host.InitSampleAsync(Host.StoreSample());
             var id = session.GetId();
 
             SessionSummary.UpdateProperty(id, s => s.CustomerId, "acme");
@@ -76,7 +76,7 @@ namespace Melmedex.Application.Core.Tests
         public async Task CreateDataStoreActionCreatesTheStoreOfItsSession()
         {
             using var host = await Host.StartAsync(s => s.OfType<SessionManagerSettings>().Single().Type = typeof(StoreSessionManager).GetTypeAndAssemblyName());
-            var session = await Host.Get<ApplicationsService>().InitSessionAsync("job", Host.StoreSample(), Host.UserId, Host.UserId, null);
+            var session = await Host.InitSampleAsync(Host.StoreSample());
             var library = new DataStoreLibrary();
             var definition = Assert.Single(library.Definitions);
             Assert.Equal(("com.melmedex.datastore", typeof(CreateDataStoreAction), "StoreName"), (definition.Library, definition.ActionType, Assert.Single(definition.Inputs).Name));
@@ -99,14 +99,14 @@ namespace Melmedex.Application.Core.Tests
         {
             using (var host = await Host.StartAsync())
             {
-                var session = await Host.Get<ApplicationsService>().InitSessionAsync("job", Host.StoreSample(), Host.UserId, Host.UserId, null);
+                var session = await Host.InitSampleAsync(Host.StoreSample());
                 await session.LogDebugMessageAsync("mesh ready");
                 Assert.Equal("mesh ready", Assert.IsType<DebugMessage>(Monitor.Instance.Messages[session.DebugThread.ThreadId].Last()).Message);
             }
 
             using (var host = await Host.StartAsync(s => s.RemoveAll(x => x.Type == typeof(Monitor).GetTypeAndAssemblyName())))
             {
-                var session = await Host.Get<ApplicationsService>().InitSessionAsync("job", Host.StoreSample(), Host.UserId, Host.UserId, null);
+                var session = await Host.InitSampleAsync(Host.StoreSample());
                 Assert.Null(Monitor.Instance);
                 await session.LogDebugMessageAsync("mesh ready");
             }

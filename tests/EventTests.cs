@@ -1,8 +1,7 @@
-using System.Collections.Generic;
+using System.Linq;
 using System.Threading.Tasks;
 using Melmedex.Workflows.Agent;
 using Melmedex.Workflows.Core;
-using Melmedex.Workflows.Core.Runtime;
 using Melmedex.Workflows.Core.Runtime.Library;
 using Xunit;
 
@@ -16,7 +15,7 @@ namespace Melmedex.Application.Core.Tests
         public async Task AnAlertEventMailsTheSessionsOwner(AlertLevel level, string subject)
         {
             using var host = await Host.StartAsync();
-            var session = await Host.Get<ApplicationsService>().InitSessionAsync("job", Host.StoreSample(), Host.UserId, Host.UserId, null);
+            var session = await Host.InitSampleAsync(Host.StoreSample());
 
             await Host.Get<NotificationManager>().PublishTopicEventAsync(session, new AlertEventData() { AlertLevel = level, ShortMessage = "Mesh refined", Message = "The mesh has 2000 cells." });
 
@@ -34,16 +33,14 @@ namespace Melmedex.Application.Core.Tests
         public async Task AnAgentsTaskResultIsPublishedToItsSession(AgentTaskState state, string topic)
         {
             using var host = await Host.StartAsync();
-            var session = await Host.Get<ApplicationsService>().InitSessionAsync("job", Host.StoreSample(), Host.UserId, Host.UserId, null);
-            var received = new List<TopicEventData>();
-            foreach (var name in new[] { "CompletedAgentTask", "InterruptedAgentTask", "FailedAgentTask" })
-                Host.Get<NotificationManager>().SubscribeToTopic(name, d => { received.Add(d); return Task.CompletedTask; });
+            var session = await Host.InitSampleAsync(Host.StoreSample());
+            var received = new[] { "CompletedAgentTask", "InterruptedAgentTask", "FailedAgentTask" }.Select(name => Host.Subscribe(name)).ToList();
             var agents = Host.Get<AgentManagerService>();
 
             agents.ReportTaskCompleted(new TaskEventArgs() { TaskId = "task1", State = state, Message = "no session" });
             agents.ReportTaskCompleted(new TaskEventArgs() { SessionId = session.GetId(), TaskId = "task1", State = state, Message = "done" });
 
-            var data = (CustomEventData)Assert.Single(received);
+            var data = (CustomEventData)Assert.Single(received.SelectMany(r => r));
             Assert.Equal((topic, session.GetId(), "task1", "done", $"TaskCompleted_{state}_task1"), (data.TopicName, data.ContextId, data.BlockId, data.Data, data.MessageId));
         }
     }

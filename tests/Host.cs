@@ -4,7 +4,11 @@ using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
 using Melmedex.Application.Core.Example;
+using Melmedex.Monitoring.Core;
+using Melmedex.Permissions.Core;
 using Melmedex.Tools.Common;
+using Melmedex.Workflows.Core;
+using Melmedex.Workflows.Core.Runtime;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -41,12 +45,36 @@ namespace Melmedex.Application.Core.Tests
             return Get<ApplicationsService>().GetApplication(application._id);
         }
 
+        public static Task<Session> InitSampleAsync(Application application, string name = "job")
+        {
+            return Get<ApplicationsService>().InitSessionAsync(name, application, UserId, UserId, null);
+        }
+
         public static async Task<Session> RunSampleAsync(Application application, string name = "job")
         {
-            var applications = Get<ApplicationsService>();
-            var session = await applications.InitSessionAsync(name, application, UserId, UserId, new Dictionary<string, object>());
-            await applications.RunSessionAsync(session, application, new Dictionary<string, object>() { ["Mesh"] = "coarse" });
+            var session = await InitSampleAsync(application, name);
+            await Get<ApplicationsService>().RunSessionAsync(session, application, new Dictionary<string, object>() { ["Mesh"] = "coarse" });
             return session;
+        }
+
+        // The events of a topic that reach a subscriber, which then runs the handler.
+        public static List<TopicEventData> Subscribe(string topic, Func<TopicEventData, Task> handler = null)
+        {
+            var received = new List<TopicEventData>();
+            Get<NotificationManager>().SubscribeToTopic(topic, d => { received.Add(d); return handler?.Invoke(d) ?? Task.CompletedTask; });
+            return received;
+        }
+
+        // The session's end in that state, with the whole clean-up: summary, instances, token, transcript, mail.
+        public void AssertEndedAndCleared(Session session, SessionState state, string subject, string transcript)
+        {
+            var stored = Get<SessionManager>().GetSessionById(session.GetId());
+            var summary = SessionSummary.Get(session.GetId());
+            Assert.Equal((state, state, stored.LastStateChange), (stored.State, summary.State, summary.CompletedTime));
+            Assert.False(Get<Controller>().Instances.ContainsKey(session.GetId()));
+            Assert.DoesNotContain(Get<PermissionsService>().Entries, e => e.ResourceId == "token_" + session.GetId());
+            Assert.Equal(transcript, Monitor.Instance.Messages[stored.MainThread.ThreadId].Last());
+            Assert.Contains(Mails(), m => m.Contains("Subject: " + subject) && m.Contains($"To: \"{Email}\" <{Email}>"));
         }
 
         // The mails written, quoted-printable soft breaks undone.

@@ -13,13 +13,6 @@ namespace Melmedex.Application.Core.Tests
 {
     public class SessionControlTests
     {
-        static List<TopicEventData> Subscribe(string topic, Func<TopicEventData, Task> handler = null)
-        {
-            var received = new List<TopicEventData>();
-            Host.Get<NotificationManager>().SubscribeToTopic(topic, d => { received.Add(d); return handler?.Invoke(d) ?? Task.CompletedTask; });
-            return received;
-        }
-
         [Fact]
         public async Task RestartKeepsThePreviousRunAndRunsTheWorkflowAnew()
         {
@@ -50,8 +43,8 @@ namespace Melmedex.Application.Core.Tests
         {
             using var host = await Host.StartAsync();
             var session = await Host.RunSampleAsync(Host.StoreSample());
-            var hard = Subscribe("InterruptRequested");
-            var soft = Subscribe("SoftInterruptRequested");
+            var hard = Host.Subscribe("InterruptRequested");
+            var soft = Host.Subscribe("SoftInterruptRequested");
 
             await Host.Get<ApplicationsService>().InterruptAsync(session);
             await Host.Get<ApplicationsService>().InterruptAsync(session, false);
@@ -62,26 +55,15 @@ namespace Melmedex.Application.Core.Tests
             Assert.Equal(SessionState.Running, Host.Get<SessionManager>().GetSessionById(session.GetId()).State);
         }
 
-        static void AssertInterruptedAndCleared(Host host, Session session)
-        {
-            var stored = Host.Get<SessionManager>().GetSessionById(session.GetId());
-            var summary = SessionSummary.Get(session.GetId());
-            Assert.Equal((SessionState.Interrupted, SessionState.Interrupted, stored.LastStateChange), (stored.State, summary.State, summary.CompletedTime));
-            Assert.False(Host.Get<Controller>().Instances.ContainsKey(session.GetId()));
-            Assert.DoesNotContain(Host.Get<PermissionsService>().Entries, e => e.ResourceId == "token_" + session.GetId());
-            Assert.Equal("The job has been interrupted.", Monitor.Instance.Messages[stored.MainThread.ThreadId].Last());
-            Assert.Contains(host.Mails(), m => m.Contains("Subject: Job Interrupted - job"));
-        }
-
         [Fact]
         public async Task InterruptWithNoRunningWorkflowForcesTheInterruption()
         {
             using var host = await Host.StartAsync();
-            var session = await Host.Get<ApplicationsService>().InitSessionAsync("job", Host.StoreSample(), Host.UserId, Host.UserId, null);
+            var session = await Host.InitSampleAsync(Host.StoreSample());
 
             await Host.Get<ApplicationsService>().InterruptAsync(session);
 
-            AssertInterruptedAndCleared(host, session);
+            host.AssertEndedAndCleared(session, SessionState.Interrupted, "Job Interrupted - job", "The job has been interrupted.");
         }
 
         [Fact]
@@ -89,11 +71,11 @@ namespace Melmedex.Application.Core.Tests
         {
             using var host = await Host.StartAsync();
             var session = await Host.RunSampleAsync(Host.StoreSample());
-            Subscribe("InterruptRequested", d => throw new InvalidOperationException("engine unreachable"));
+            Host.Subscribe("InterruptRequested", d => throw new InvalidOperationException("engine unreachable"));
 
             await Host.Get<ApplicationsService>().InterruptAsync(session);
 
-            AssertInterruptedAndCleared(host, session);
+            host.AssertEndedAndCleared(session, SessionState.Interrupted, "Job Interrupted - job", "The job has been interrupted.");
         }
 
         [Fact]
@@ -103,8 +85,8 @@ namespace Melmedex.Application.Core.Tests
             var applications = Host.Get<ApplicationsService>();
             var application = Host.StoreSample();
             var session = await Host.RunSampleAsync(application);
-            var idle = await applications.InitSessionAsync("idle", application, Host.UserId, Host.UserId, null);
-            var commands = Subscribe("RunCommand");
+            var idle = await Host.InitSampleAsync(application, "idle");
+            var commands = Host.Subscribe("RunCommand");
             var inputs = new Dictionary<string, string>() { ["Level"] = "2" };
 
             var requestId = await applications.RunCommandAsync(session, "Refine", "/Solve/Compute", inputs, "mesh");

@@ -60,8 +60,7 @@ namespace Melmedex.Application.Core.Tests
         {
             using var host = await Host.StartAsync();
             var application = Host.StoreSample();
-            var actions = new List<ActionEventData>();
-            Host.Get<NotificationManager>().SubscribeToTopic("ActionEvent", d => { actions.Add((ActionEventData)d); return Task.CompletedTask; });
+            var actions = Host.Subscribe("ActionEvent").Cast<ActionEventData>();
 
             var session = await Host.RunSampleAsync(application);
 
@@ -80,7 +79,7 @@ namespace Melmedex.Application.Core.Tests
         {
             using var host = await Host.StartAsync();
             var application = Host.StoreSample();
-            var session = await Host.Get<ApplicationsService>().InitSessionAsync("job", application, Host.UserId, Host.UserId, null);
+            var session = await Host.InitSampleAsync(application);
             application.Execs[0].Workflow = "Missing";
 
             var error = await Assert.ThrowsAsync<Exception>(() => Host.Get<ApplicationsService>().RunSessionAsync(session, application, null));
@@ -99,13 +98,7 @@ namespace Melmedex.Application.Core.Tests
 
             await Host.Get<NotificationManager>().PublishTopicEventAsync(session, new WorkflowStateChangeEventData() { State = state });
 
-            var stored = Host.Get<SessionManager>().GetSessionById(session.GetId());
-            var summary = SessionSummary.Get(session.GetId());
-            Assert.Equal((expected, expected, stored.LastStateChange), (stored.State, summary.State, summary.CompletedTime));
-            Assert.False(Host.Get<Controller>().Instances.ContainsKey(session.GetId()));
-            Assert.DoesNotContain(Host.Get<PermissionsService>().Entries, e => e.ResourceId == "token_" + session.GetId());
-            Assert.Equal(transcript, Monitor.Instance.Messages[stored.MainThread.ThreadId].Last());
-            Assert.Contains(host.Mails(), m => m.Contains("Subject: " + subject) && m.Contains("To: \"alice@example.com\" <alice@example.com>"));
+            host.AssertEndedAndCleared(session, expected, subject, transcript);
         }
 
         [Fact]
