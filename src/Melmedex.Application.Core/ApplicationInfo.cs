@@ -4,7 +4,6 @@ using Melmedex.Workflows.Core.Descriptions;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Converters;
 using Melmedex.Workflows.Core.Runtime;
-using Melmedex.Application.Core;
 
 namespace Melmedex.Application.Core
 {
@@ -28,7 +27,7 @@ namespace Melmedex.Application.Core
 
         public ApplicationInfo(Application app)
         {
-            Id = app._id.ToString();
+            Id = app._id;
             Guid = app.Guid;
             Name = app.Name;
             DisplayName = string.IsNullOrEmpty(app.DisplayName) ? app.Name : app.DisplayName;

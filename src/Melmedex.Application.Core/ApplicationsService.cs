@@ -101,8 +101,8 @@ namespace Melmedex.Application.Core
                         break;
                 }
 
-                string subject = $"{alertLevel} for job {session.Name}: {((AlertEventData)data).ShortMessage}";
-                string text = ((AlertEventData)data).Message;
+                string subject = $"{alertLevel} for job {session.Name}: {eventData.ShortMessage}";
+                string text = eventData.Message;
                 string link = $"{portalUri}sessions/{session._id}";
 
                 string body = Tools.MailHelper.EmailTemplates.GetJobHtmlTemplate(text, link, session.GetId());
@@ -288,7 +288,7 @@ namespace Melmedex.Application.Core
                 string link = $"{portalUri}sessions/{session._id}";
                 string body = Melmedex.Tools.MailHelper.EmailTemplates.GetJobHtmlTemplate($"The job '{session.Name}' has {statusPast}.", link, session.GetId());
 
-                var ret = mailService.SendHtmlMail(userProfile.Email, subject, userProfile.Email, body).Result;
+                mailService.SendHtmlMail(userProfile.Email, subject, userProfile.Email, body).Wait();
             }
         }
 
@@ -365,8 +365,8 @@ namespace Melmedex.Application.Core
                 MessageType = typeof(Melmedex.Workflows.Core.Runtime.WorkflowMessage).GetTypeAndAssemblyName(),
                 Name = "WorkflowEventOrState",
                 ParentMessageThreadId = null,
-                Session = session._id.ToString(),
-                _id = (MongoDB.Bson.ObjectId.GenerateNewId()).ToString(),
+                Session = session._id,
+                _id = MongoDB.Bson.ObjectId.GenerateNewId().ToString(),
                 _ownerId = session._ownerId
             });
             session.WorkflowThread = workflowEventOrStateMessageThreadRef;
@@ -379,8 +379,8 @@ namespace Melmedex.Application.Core
                 MessageType = typeof(System.String).GetTypeAndAssemblyName(),
                 Name = "MainTranscript",
                 ParentMessageThreadId = null,
-                Session = session._id.ToString(),
-                _id = (MongoDB.Bson.ObjectId.GenerateNewId()).ToString(),
+                Session = session._id,
+                _id = MongoDB.Bson.ObjectId.GenerateNewId().ToString(),
                 _ownerId = session._ownerId
             });
             session.MainThread = mainTranscriptThreadRef;
@@ -393,8 +393,8 @@ namespace Melmedex.Application.Core
                 MessageType = typeof(Melmedex.Workflows.Core.Runtime.WorkflowStateMessage).GetTypeAndAssemblyName(),
                 Name = "WorkflowState",
                 ParentMessageThreadId = null,
-                Session = session._id.ToString(),
-                _id = (MongoDB.Bson.ObjectId.GenerateNewId()).ToString(),
+                Session = session._id,
+                _id = MongoDB.Bson.ObjectId.GenerateNewId().ToString(),
                 _ownerId = session._ownerId,
                 Updatable = true
             });
@@ -408,8 +408,8 @@ namespace Melmedex.Application.Core
                 MessageType = typeof(DebugMessage).GetTypeAndAssemblyName(),
                 Name = "Debug",
                 ParentMessageThreadId = null,
-                Session = session._id.ToString(),
-                _id = (MongoDB.Bson.ObjectId.GenerateNewId()).ToString(),
+                Session = session._id,
+                _id = MongoDB.Bson.ObjectId.GenerateNewId().ToString(),
                 _ownerId = session._ownerId
             });
             session.DebugThread = debugMessageThreadRef;
@@ -422,8 +422,8 @@ namespace Melmedex.Application.Core
                 MessageType = typeof(AnalyticsMessage).GetTypeAndAssemblyName(),
                 Name = "Analytics",
                 ParentMessageThreadId = null,
-                Session = session._id.ToString(),
-                _id = (MongoDB.Bson.ObjectId.GenerateNewId()).ToString(),
+                Session = session._id,
+                _id = MongoDB.Bson.ObjectId.GenerateNewId().ToString(),
                 _ownerId = session._ownerId
             });
             session.AnalyticsThread = analyticsMessageThreadRef;

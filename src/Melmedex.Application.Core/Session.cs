@@ -48,7 +48,7 @@ namespace Melmedex.Application.Core
 
         public string InputsAsJson { get; set; }
 
-        public string GetId() => _id.ToString();
+        public string GetId() => _id;
 
         public string RunningWorkflowId { get; set; }
 

@@ -268,9 +268,9 @@ namespace Melmedex.Application.Core
 
             SessionSummary.CreateFromSession(session);
 
-            _permissionsService.AddEntry(session._id.ToString(), "Session", userId, AccessType.Execute, userId);
-            _permissionsService.AddEntry(session._id.ToString(), "Session", userId, AccessType.Read, userId);
-            _permissionsService.AddEntry(session._id.ToString(), "Session", userId, AccessType.Write, userId);
+            _permissionsService.AddEntry(session._id, "Session", userId, AccessType.Execute, userId);
+            _permissionsService.AddEntry(session._id, "Session", userId, AccessType.Read, userId);
+            _permissionsService.AddEntry(session._id, "Session", userId, AccessType.Write, userId);
             _permissionsService.AddEntry("token_" + session.GetId(), "Session", Guid.NewGuid().ToString(), AccessType.Read, userId);
 
             return Task.FromResult(session);
@@ -306,7 +306,7 @@ namespace Melmedex.Application.Core
             }
             catch { }
 
-            _permissionsService.DeleteResource(session._id.ToString());
+            _permissionsService.DeleteResource(session._id);
 
             return Task.FromResult(0);
         }
